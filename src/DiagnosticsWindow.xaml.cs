@@ -119,7 +119,7 @@ public partial class DiagnosticsWindow : Window
         if (d.IsHls)
             return "HLS at " + Services.SendInterfaces.HlsUrl(d.Port, profile.SendInterfaceId).TrimEnd('/');
         var kind = d.Kind == DestinationKind.Rtp ? "RTP" : "UDP";
-        return d.Transport == DestinationTransport.Multicast
+        return d.Transport == StreamTransport.Multicast
             ? $"{d.Address}:{d.Port} ({kind}, Multicast, TTL {profile.Ttl})"
             : $"{d.Address}:{d.Port} ({kind}, Unicast)";
     }

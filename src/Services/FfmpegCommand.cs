@@ -160,7 +160,7 @@ public static class FfmpegCommand
 
     /// <summary>
     /// pkt_size=1316 deliberately: 1316 = 7 × 188, so every datagram carries a whole number
-    /// of MPEG-TS packets. The UDP transport gets an explicit ttl, and localaddr pins the
+    /// of MPEG-TS packets. A multicast destination gets an explicit ttl, and localaddr pins the
     /// sender to one IPv4 interface.
     /// </summary>
     public static string OutputUrl(StreamDestination destination, int ttl, string? localAddress = null)
@@ -173,8 +173,8 @@ public static class FfmpegCommand
         // A bare IPv6 literal needs the brackets URLs require.
         if (ip?.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) host = "[" + host + "]";
         var url = $"{scheme}://{host}:{destination.Port.ToString(inv)}?pkt_size=1316";
-        // Only the UDP transport takes ttl.
-        if (destination.Transport == TransportKind.Udp)
+        // Only multicast takes ttl.
+        if (destination.Transport == StreamTransport.Multicast)
             url += "&ttl=" + Math.Clamp(ttl, 1, 255).ToString(inv);
         if (!string.IsNullOrWhiteSpace(localAddress) && !host.StartsWith('['))
         {
