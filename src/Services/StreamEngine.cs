@@ -34,6 +34,8 @@ public class StreamEngine : IDisposable
     private IAudioSource? _audio;
     private CancellationTokenSource? _durationLimitCts;
     private CancellationTokenSource? _autoRestartCts;
+    // The restart under way, taken out of its run so that only a Stop from the user cancels it.
+    private CancellationTokenSource? _restartingCts;
     private volatile bool _stopping;
     private int _audioProblemReported;
 
@@ -509,11 +511,17 @@ public class StreamEngine : IDisposable
             return;
         }
 
-        // Stop clears _lastProfile and _lastMonitor, which is why both are copied into locals
-        // above.
-        Stop();
+        lock (_lifecycle)
+        {
+            _restartingCts = _autoRestartCts;
+            _autoRestartCts = null;
+        }
 
-        // Stop() blocks while ffmpeg and the audio pipe wind down, which is more than
+        // The stop clears _lastProfile and _lastMonitor, which is why both are copied into locals
+        // above.
+        StopInternal(errorMessage: null);
+
+        // The stop blocks while ffmpeg and the audio pipe wind down, which is more than
         // enough time for a "Stop now" to have arrived — don't resurrect the stream.
         if (token.IsCancellationRequested)
         {
@@ -537,6 +545,7 @@ public class StreamEngine : IDisposable
 
     public void Stop()
     {
+        _restartingCts?.Cancel();
         StopInternal(errorMessage: null);
     }
 

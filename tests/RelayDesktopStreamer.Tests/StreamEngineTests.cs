@@ -44,6 +44,28 @@ public sealed class StreamEngineTests : IDisposable
     }
 
     [Fact]
+    public void AutoRestartStreamsAgainAfterTheInterval()
+    {
+        using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var profile = UnicastProfile(Port(receiver));
+        profile.AutoRestartEnabled = true;
+        profile.AutoRestartIntervalHours = 0.01; // the 36 s floor
+
+        _engine.Start(profile, Monitor);
+        WaitFor(StreamState.Streaming);
+        lock (_states) _states.Clear();
+
+        Assert.True(SpinWait.SpinUntil(() => { lock (_states) return _states.Any(s => s.State == StreamState.Idle); },
+            TimeSpan.FromSeconds(45)), "The restart never stopped the stream.");
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        while (receiver.Available > 0) receiver.Receive(ref from); // datagrams from before the restart
+
+        WaitFor(StreamState.Streaming);
+        Assert.NotNull(_engine.NextAutoRestartAtUtc);
+        Assert.Equal(0x47, Receive(receiver)[0]);
+    }
+
+    [Fact]
     public void TwoDestinationsBothReceiveAndTheMeterCountsBytes()
     {
         using var first = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
