@@ -39,11 +39,12 @@ public sealed class TrayIcon : IDisposable
         _icon.DoubleClick += (_, _) => OpenRequested?.Invoke();
     }
 
-    /// <summary>Shows the stream's state: the menu item says Start or Stop, and is disabled while busy.</summary>
+    /// <summary>Shows the stream's state: the menu item says Start or Stop, and is disabled only while
+    /// busy stopping, so a stream that is still starting can be stopped.</summary>
     public void Update(bool running, bool busy, string text)
     {
         _startStop.Text = running ? "Stop streaming" : "Start streaming";
-        _startStop.Enabled = !busy;
+        _startStop.Enabled = running || !busy;
         _icon.Text = text.Length > MaxTextLength ? text[..(MaxTextLength - 1)] + "…" : text;
     }
 
