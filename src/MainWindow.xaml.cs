@@ -1343,6 +1343,8 @@ public partial class MainWindow : Window
         if (_settings.WindowMaximized)
         {
             WindowState = WindowState.Maximized;
+            // Before the window has a handle no StateChanged is raised, so it is remembered here.
+            _lastOpenState = WindowState.Maximized;
         }
     }
 
