@@ -437,9 +437,9 @@ public partial class DiagnosticsWindow : Window
     /// <summary>Shows a DateTime the engine holds in UTC as this machine's own short clock time.</summary>
     private static string FormatClockTime(DateTime utc) => utc.ToLocalTime().ToString("t", System.Globalization.CultureInfo.CurrentCulture);
 
-    /// <summary>mm:ss under an hour, h:mm:ss from there on.</summary>
+    /// <summary>mm:ss under an hour, h:mm:ss from there on, in whole hours (25:00:00 after a day).</summary>
     private static string FormatElapsed(TimeSpan span) => span.TotalHours >= 1
-        ? span.ToString(@"h\:mm\:ss")
+        ? $@"{(int)span.TotalHours}:{span:mm\:ss}"
         : span.ToString(@"mm\:ss");
 
     /// <summary>Binary-scaled, one decimal.</summary>

@@ -1764,10 +1764,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Below an hour the format is mm:ss, otherwise h:mm:ss. For example, 75 s shows as "01:15" and
-    /// 3725 s as "1:02:05".
+    /// 3725 s as "1:02:05". The hours are whole hours, so 25 h shows as "25:00:00".
     /// </summary>
     private static string FormatElapsed(TimeSpan span) => span.TotalHours >= 1
-        ? span.ToString(@"h\:mm\:ss")
+        ? $@"{(int)span.TotalHours}:{span:mm\:ss}"
         : span.ToString(@"mm\:ss");
 
     private void StartLiveDot()
