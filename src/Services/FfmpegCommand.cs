@@ -105,15 +105,15 @@ public static class FfmpegCommand
     }
 
     /// <summary>The destination arguments without the input/filter half: one output is set by
-    /// its own `-f` and URL; several become the tee pseudo-muxer.</summary>
+    /// its own `-f` and URL; several, or one with a meter leg, become the tee pseudo-muxer.</summary>
     public static List<string> OutputArguments(StreamProfile profile, string? localAddress = null,
         int? meterPort = null)
     {
         var inv = CultureInfo.InvariantCulture;
         var targets = profile.ActiveDestinations();
-        if (!NeedsTee(profile))
+        if (!NeedsTee(profile) && meterPort is null)
         {
-            // One destination: the plain muxer, no tee.
+            // One destination and no meter leg: the plain muxer, no tee.
             var d = targets[0];
             return new() { "-f", MuxerFor(d), OutputUrl(d, profile.Ttl, localAddress) };
         }

@@ -52,6 +52,9 @@ public class FfmpegCommandTests
         profile.UseHls = false;
         profile.Destination2.Enabled = false;
         Assert.False(FfmpegCommand.NeedsTee(profile));
+        // A single plain destination still gets the meter leg when a meter port is asked for.
+        Assert.Equal("[f=mpegts:onfail=ignore]udp://127.0.0.1:40000?pkt_size=1316",
+            FfmpegCommand.OutputArguments(profile, meterPort: 40000)[2].Split('|')[1]);
     }
 
     [Fact]
