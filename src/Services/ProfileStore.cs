@@ -66,13 +66,12 @@ public class ProfileStore
     public void Save(IReadOnlyList<StreamProfile> profiles)
     {
         var json = JsonSerializer.Serialize(profiles, new JsonSerializerOptions { WriteIndented = true });
-        // Write the new file beside the old one and only then copy it over, so a full disk or a
-        // crash mid-write can't leave an empty profiles.json behind.
+        // Write the new file beside the old one and only then move it over, so a full disk or a
+        // crash mid-write can't leave an empty or partial profiles.json behind.
         string temporary = _path + ".tmp";
         File.WriteAllText(temporary, json);
-        // Copy rather than Move-over is used here; the temporary file is deleted only after the
-        // copy succeeds, so it stays behind if the copy throws.
-        File.Copy(temporary, _path, overwrite: true);
-        File.Delete(temporary);
+        // Move-over replaces the old file in one step; if it throws, the temporary file stays
+        // behind and the old file is untouched.
+        File.Move(temporary, _path, overwrite: true);
     }
 }

@@ -41,7 +41,6 @@ public class SettingsStore
         // leave an empty settings.json.
         string temporary = _path + ".tmp";
         File.WriteAllText(temporary, json);
-        File.Copy(temporary, _path, overwrite: true);
-        File.Delete(temporary);
+        File.Move(temporary, _path, overwrite: true);
     }
 }
