@@ -153,15 +153,16 @@ public class StreamEngine : IDisposable
     {
         lock (_lifecycle)
         {
-            // Checked under the lock together with resetting _stopping, so two concurrent Start
-            // calls can't both pass; State alone isn't enough because _process may still be set
-            // during a stop.
+            // Checked under the lock together with resetting _stopping and setting Starting, so two
+            // concurrent Start calls can't both pass; State alone isn't enough because _process may
+            // still be set during a stop.
             if (_process is not null || State is StreamState.Starting or StreamState.Streaming)
             {
                 throw new InvalidOperationException("Already streaming. Stop first.");
             }
 
             _stopping = false;
+            State = StreamState.Starting;
         }
 
         // Raised outside the lock so event handlers that call back into the engine don't run while
