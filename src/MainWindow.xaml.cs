@@ -1402,7 +1402,7 @@ public partial class MainWindow : Window
 
         // The stop comes last, after everything is saved. The Idle it leads to is ignored by
         // RememberStreamingState because _closing is set.
-        if (_streamEngine.State == StreamState.Streaming)
+        if (IsStreamRunning)
         {
             _streamEngine.Stop();
         }
