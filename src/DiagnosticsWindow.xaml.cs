@@ -324,7 +324,7 @@ public partial class DiagnosticsWindow : Window
     {
         var sb = new StringBuilder();
         sb.AppendLine("Relay Desktop Streamer diagnostics");
-        sb.AppendLine(DateTime.Now.ToString("u", System.Globalization.CultureInfo.InvariantCulture));
+        sb.AppendLine(DateTime.UtcNow.ToString("u", System.Globalization.CultureInfo.InvariantCulture));
         sb.AppendLine();
 
         var profile = _engine.CurrentProfile;
