@@ -96,7 +96,7 @@ public class StreamEngine : IDisposable
     /// <summary>The HTTP listener behind an HLS destination — started and stopped with the stream.</summary>
     private HlsServer? _hlsServer;
 
-    /// <summary>The local TCP meter of the tee's loopback copy, when one is needed.</summary>
+    /// <summary>The local UDP meter of the tee's loopback copy, when one is needed.</summary>
     private LoopbackMeter? _meter;
 
     /// <summary>Where the bundled engine files live: <c>ffmpeg.exe</c> and its notices.</summary>
@@ -273,7 +273,7 @@ public class StreamEngine : IDisposable
         }
 
         // 2. Loopback tee: when the profile needs it (FfmpegCommand.NeedsTee),
-        // a copy of ffmpeg's output comes back over local TCP and is metered.
+        // a copy of ffmpeg's output comes back over local UDP and is metered.
         if (FfmpegCommand.NeedsTee(profile))
         {
             _meter = new LoopbackMeter();
@@ -295,7 +295,7 @@ public class StreamEngine : IDisposable
             UseShellExecute = false,
             RedirectStandardInput = true,   // audio pipe + graceful-stop 'q'
             RedirectStandardOutput = true,  // -progress
-            RedirectStandardError = true,   // -loglevel warning
+            RedirectStandardError = true,   // -loglevel info
             CreateNoWindow = true
         };
 
