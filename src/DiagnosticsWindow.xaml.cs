@@ -117,7 +117,7 @@ public partial class DiagnosticsWindow : Window
     private static string DescribeDestination(StreamDestination d, StreamProfile profile)
     {
         if (d.IsHls)
-            return "HLS at " + Services.SendInterfaces.HlsUrl(d.Port, profile.SendInterfaceId).TrimEnd('/');
+            return "HLS at " + SendInterfaces.HlsUrl(d.Port, profile.SendInterfaceId).TrimEnd('/');
         var kind = d.Kind == DestinationKind.Rtp ? "RTP" : "UDP";
         return d.Transport == StreamTransport.Multicast
             ? $"{d.Address}:{d.Port} ({kind}, Multicast, TTL {profile.Ttl})"

@@ -54,7 +54,7 @@ public static class FfmpegCommand
         // explicitly (format=bgra inside the graph) before the yuv420p convert.
         var captureFilter = videoSourceFilterOverride ??
             $"ddagrab=output_idx={video.OutputIndex.ToString(inv)}" +
-            $":framerate={fps.ToString(inv)}:draw_mouse={((profile.ShowCursor) ? 1 : 0)}" +
+            $":framerate={fps.ToString(inv)}:draw_mouse={(profile.ShowCursor ? 1 : 0)}" +
             $",hwdownload,format=bgra";
         string scaleStep = "";
         if (profile.OutputHeight > 0)

@@ -326,9 +326,9 @@ public sealed class HlsServer : IDisposable
                 await WriteAsync(s, 200, "text/html; charset=utf-8", _page, headOnly, "no-cache", true).ConfigureAwait(false);
             else if (name == "hls.min.js")
                 await WriteAsync(s, 200, "application/javascript", _playerScript, headOnly, "public, max-age=86400", true).ConfigureAwait(false);
-            else if (name == "stream.m3u8" || SafeSegmentName.IsMatch(name))
+            else if (name == FfmpegCommand.HlsPlaylistName || SafeSegmentName.IsMatch(name))
             {
-                bool isPlaylist = name == "stream.m3u8";
+                bool isPlaylist = name == FfmpegCommand.HlsPlaylistName;
                 // Counted when the viewer asks for the stream itself, not for every poll within it.
                 if (isPlaylist) NoteViewer(remote);
                 // Path.Combine is safe here only because name has already matched a fixed name or
